@@ -1,0 +1,106 @@
+using System;
+using System.Linq;
+using System.IO.Ports;
+using System.Threading;
+
+namespace MESUtils
+{
+    public class WMIPortDetector
+    {
+        int mInternal = 1000;
+        bool mExit = false;
+        public delegate void OnPortChangedHandler(string[] ports);
+        public event OnPortChangedHandler OnPortChanged;
+        string[] mPorts = null;
+
+        public void Start()
+        {
+            mExit = false;
+            ThreadUtils.AsynExecute(Detect);
+        }
+
+        public void Stop()
+        {
+            // Stop takes the same lock as the event raise. It waits for a running handler, and no
+            // handler starts after it returns.
+            lock (this)
+            {
+                mExit = true;
+            }
+        }
+
+        void Detect()
+        {
+            while (!mExit)
+            {
+                string[] ports = WMIUtils.GetQualcomComList();
+
+                if (IsDifferent(ports))
+                {
+                    mPorts = ports;
+                    lock (this)
+                    {
+                        // OnPortChanged is raised without a null check, so subscribe before Start.
+                        if (!mExit)
+                            OnPortChanged(mPorts);
+                    }
+                }
+                Thread.Sleep(mInternal);
+            }
+        }
+
+        bool IsDifferent(string[] dst)
+        {
+            // A failed query returns null, which always counts as a change. Handlers can receive
+            // null.
+            if (mPorts == null || dst == null)
+                return true;
+            if (mPorts.Length != dst.Length)
+                return true;
+
+            // Order is ignored. With equal lengths, every old name must be present, so {A,A}
+            // against {A,B} counts as the same.
+            foreach (string p in mPorts)
+            {
+                if (!dst.Contains(p))
+                {
+                    return true;
+                }
+            }
+            return false;
+        }
+
+        /// <summary>
+        /// Polls every 50 ms and returns the first name in query order that matches regExpr.
+        /// </summary>
+        public static bool WaitForCOMPort(string regExpr, int timemout, out string com)
+        {
+            com = null;
+            TimeCounter.InitCounter(timemout);
+            while (true)
+            {
+                Thread.Sleep(50);
+                string[] comList = WMIUtils.GetQualcomComList();
+                bool bExist = false;
+                for (int i = 0; i < comList.Length; i++)
+                {
+                    if (RegExprUtils.IsMatch(regExpr, comList[i]))
+                    {
+                        com = comList[i];
+                        bExist = true;
+                        break;
+                    }
+                }
+                if (bExist)
+                {
+                    break;
+                }
+                // The timeout is checked after each scan, so a port found on the last pass still
+                // returns true.
+                if (TimeCounter.IsTimeout())
+                    return false;
+            }
+            return true;
+        }
+    }
+}
