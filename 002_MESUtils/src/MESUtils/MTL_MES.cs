@@ -5,8 +5,40 @@ using System.Linq;
 
 namespace MESUtils
 {
-    public class MTL_MES
+    public class MTL_MES : IMes
     {
+        static string Item(string name)
+        {
+            return ConfigManager.ReadConfigItem(name, "");
+        }
+
+        /// <summary>Whether this board may be tested at the Station setting.</summary>
+        public bool CheckRoute(string pcbSn, out string errMsg)
+        {
+            return CheckStation(Item("Station"), Item("WorkOrder"), Item("Host"), Item("DBName"), Item("UserId"), Item("Password"), pcbSn, out errMsg);
+        }
+
+        /// <summary>A pass sets the station's flag; a fail clears it, so the board is tested there again.</summary>
+        public bool LogTestResult(string pcbSn, bool isPass)
+        {
+            string errMsg;
+            if (isPass)
+                return SetStation(Item("Station"), Item("WorkOrder"), Item("Host"), Item("DBName"), Item("UserId"), Item("Password"), pcbSn, out errMsg);
+            return UpateStation(Item("Station"), Item("WorkOrder"), Item("Host"), Item("DBName"), Item("UserId"), Item("Password"), pcbSn, out errMsg);
+        }
+
+        public string GetSwVer()
+        {
+            return Item("SwVer");
+        }
+
+        /// <summary>The MTL tables hold no password, so none can be given.</summary>
+        public bool CalculatePassword(byte[] data, out string pass)
+        {
+            pass = "";
+            return false;
+        }
+
         /// <summary>
         /// Wraps a table name in square brackets and doubles any closing bracket, so a work order
         /// such as "a]b" becomes "[a]]b]". A null name becomes "[]".
@@ -247,7 +279,8 @@ namespace MESUtils
         }
 
         /// <summary>
-        /// Reads the first three flags for a PSN from a fixed server and database. The station
+        /// Reads the first three flags for a PSN from the server and database of the StationConnection
+        /// setting (by default a fixed one). The station
         /// argument is not used. If no row matches, it returns true with all flags false.
         /// </summary>
         public static bool GetStation(string station, string workOrder, string psn, out bool isWrite, out bool isCalibration, out bool isSynthesizer, out string errorMessage)
@@ -257,7 +290,7 @@ namespace MESUtils
             isSynthesizer = false;
             errorMessage = "";
 
-            string strConn = "Data Source = dbserver.example\\SQLEXPRESS; Initial Catalog = Test; User Id = sa; Password = <password>;";
+            string strConn = ConfigManager.ReadConfigItem("StationConnection", "Data Source = dbserver.example\\SQLEXPRESS; Initial Catalog = Test; User Id = sa; Password = <password>;");
             SqlConnection conn = new SqlConnection(strConn);
             try
             {
