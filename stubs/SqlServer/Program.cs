@@ -5,7 +5,6 @@
 // enough T-SQL translation for MTL_MES: [quoted] names, identity columns, bit columns returned as
 // bit, 'true'/'false' into bit, sysobjects and "use [db]". SQL errors go back as TDS errors.
 using System;
-using System.Data.Common;
 using System.Net;
 using System.Net.Sockets;
 using System.Threading;
