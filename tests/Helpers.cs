@@ -30,6 +30,13 @@ static class Helpers
             .Invoke(null, new object[] { hwnd, Enum.ToObject(msgType, msg), wParam, lParam });
     }
 
+    /// <summary>A file in the build folder of the stand-in project stubs/project.</summary>
+    public static string StubPath(string project, string file)
+    {
+        return Path.GetFullPath(Path.Combine(Path.GetDirectoryName(typeof(Helpers).Assembly.Location),
+            "..", "..", "..", "..", "stubs", project, "bin", "Debug", "net48", file));
+    }
+
     public static string TempDir()
     {
         string dir = Path.Combine(Path.GetTempPath(), "pt-" + Guid.NewGuid().ToString("N"));

@@ -38,7 +38,7 @@ public class NVHandlerTests : IClassFixture<SqlServerFixture>, IDisposable
     public void TheTestHostRunsCalibrationFlagStepsInOrder()
     {
         PhoneHolds("569=00 00 00 00 00 00 00 00");
-        var host = Process.Start(new ProcessStartInfo("mono", "\"" + SqlServerFixture.StubPath("QTM", "QTM.exe") + "\" \""
+        var host = Process.Start(new ProcessStartInfo("mono", "\"" + Helpers.StubPath("QTM", "QTM.exe") + "\" \""
             + typeof(NVHandler).Assembly.Location + "\" WriteNV569CalFlag:GSM WriteNV569CalFlag:V_GSM WriteNV569CalFlag:R_WCDMA ReadPCBSn")
         {
             UseShellExecute = false,

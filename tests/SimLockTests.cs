@@ -6,8 +6,7 @@ using Xunit;
 
 public class SimLockTests
 {
-    static readonly string StubFolder = Path.GetFullPath(Path.Combine(Path.GetDirectoryName(typeof(SimLockTests).Assembly.Location),
-        "..", "..", "..", "..", "stubs", "SubSysServiceProgramming_NET", "bin", "Debug", "net48"));
+    static readonly string StubFolder = Path.GetDirectoryName(Helpers.StubPath("SubSysServiceProgramming_NET", "QDART.exe"));
 
     /// <summary>Registers the stand-in's folder as the QDART bin folder, as installing QDART does.</summary>
     static ReflectUIMSimLockFunctions Create()

@@ -1,6 +1,5 @@
 using System;
 using System.Diagnostics;
-using System.IO;
 using System.Net;
 using System.Net.Sockets;
 
@@ -9,12 +8,6 @@ public sealed class SqlServerFixture : IDisposable
 {
     readonly Process mServer;
     public readonly string Host;
-
-    public static string StubPath(string project, string file)
-    {
-        return Path.GetFullPath(Path.Combine(Path.GetDirectoryName(typeof(SqlServerFixture).Assembly.Location),
-            "..", "..", "..", "..", "stubs", project, "bin", "Debug", "net48", file));
-    }
 
     public static int FreePort()
     {
@@ -29,7 +22,7 @@ public sealed class SqlServerFixture : IDisposable
     {
         int port = FreePort();
         Host = "127.0.0.1," + port;
-        mServer = Process.Start(new ProcessStartInfo("mono", "\"" + StubPath("SqlServer", "SqlServer.exe") + "\" " + port)
+        mServer = Process.Start(new ProcessStartInfo("mono", "\"" + Helpers.StubPath("SqlServer", "SqlServer.exe") + "\" " + port)
         {
             UseShellExecute = false,
             RedirectStandardOutput = true,
