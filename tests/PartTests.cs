@@ -150,6 +150,12 @@ public class ShortcutKeyTests
         wsk.UnregisterShortcutKey(chord);
         Assert.Empty(list);
         Assert.False(hotKey.UnregHotKey(chord));
+        // Re-registering the freed chord runs only the new callback.
+        int again = 0;
+        wsk.RegisterShortcutKey(null, chord, () => again++);
+        Helpers.SendMessage(hotKey.Handle, WM_HOTKEY, new IntPtr((int)chord), IntPtr.Zero);
+        Assert.Equal(new[] { 1, 1 }, new[] { runs, again });
+        wsk.UnregisterShortcutKey(chord);
 
         int own = 0;
         Assert.True(other.RegHotKey(chord, () => own++));
@@ -157,6 +163,10 @@ public class ShortcutKeyTests
         Assert.Equal(1, own);
         Assert.True(other.UnregHotKey(chord));
         Assert.False(other.UnregHotKey(chord));
+        // F12 shares bits with LWin's key code but is registered as itself, without the Windows key.
+        Assert.True(other.RegHotKey(Keys.Control | Keys.F12, () => own++));
+        Assert.False(WindowsHotKey.RegisterHotKey(other.Handle, 1, WindowsHotKey.KeyModifiers.Ctrl, Keys.F12));
+        Assert.True(other.UnregHotKey(Keys.Control | Keys.F12));
         // Mono's X11 driver cannot destroy a plain NativeWindow's handle, which the finalizer tries.
         GC.SuppressFinalize(hotKey);
         GC.SuppressFinalize(other);

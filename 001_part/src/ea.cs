@@ -466,7 +466,7 @@ public class WindowsHotKey : NativeWindow
     ~WindowsHotKey()
     {
         // Each entry is an ArrayList holding [msgId, callback].
-        foreach (System.Collections.ArrayList item in HotKeyArrList)
+        foreach (System.Collections.ArrayList item in HotKeyArrList.ToArray())
         {
             UnregHotKey((int)item[0]);
         }
@@ -493,6 +493,14 @@ public class WindowsHotKey : NativeWindow
     {
         if (UnregisterHotKey(this.Handle, msgId))
         {
+            foreach (System.Collections.ArrayList item in HotKeyArrList)
+            {
+                if ((int)item[0] == msgId)
+                {
+                    HotKeyArrList.Remove(item);
+                    break;
+                }
+            }
             return true;
         }
         else
@@ -528,12 +536,12 @@ public class WindowsHotKey : NativeWindow
             modifier |= KeyModifiers.Shift;
             key &= ~Keys.Shift;
         }
-        if ((key & Keys.LWin) == Keys.LWin)
+        if ((key & Keys.KeyCode) == Keys.LWin)
         {
             modifier |= KeyModifiers.WindowsKey;
             key &= ~Keys.LWin;
         }
-        if ((key & Keys.RWin) == Keys.RWin)
+        if ((key & Keys.KeyCode) == Keys.RWin)
         {
             modifier |= KeyModifiers.WindowsKey;
             key &= ~Keys.RWin;
