@@ -17,7 +17,14 @@ public class SettingsTests
         Environment.CurrentDirectory = Helpers.TempDir();
         try
         {
-            typeof(ConfigManager).GetField("sConfig", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
+            // Without Init, each kind of read or write falls back to default.ini as its first call.
+            var sConfig = typeof(ConfigManager).GetField("sConfig", BindingFlags.NonPublic | BindingFlags.Static);
+            File.WriteAllLines("default.ini", new[] { "[General]", "Early=false", "EarlyInt=5" });
+            sConfig.SetValue(null, null);
+            Assert.False(ConfigManager.ReadBooleanConfigItem("Early", true));
+            sConfig.SetValue(null, null);
+            Assert.Equal(5, ConfigManager.ReadIntConfigItem("EarlyInt", 9));
+            sConfig.SetValue(null, null);
             ConfigManager.WriteConfigItem("Station", "XH");
             Assert.Equal("XH", ConfigManager.ReadConfigItem("Station", ""));
             Assert.Contains("Station=XH", File.ReadAllLines("default.ini"));

@@ -38,6 +38,8 @@ public class ConfigManager
 
     public static bool ReadBooleanConfigItem(string name, bool defValue)
     {
+        if (sConfig == null)
+            Init(FN_DEFAULT);
         try
         {
             // Any failure returns defValue. This includes text bool.Parse rejects; bool.Parse
@@ -52,6 +54,8 @@ public class ConfigManager
 
     public static int ReadIntConfigItem(string name, int defValue)
     {
+        if (sConfig == null)
+            Init(FN_DEFAULT);
         try
         {
             // Non-numeric or out-of-range text, such as "abc", returns defValue.
