@@ -3,25 +3,17 @@ using System.Collections.Generic;
 using System.IO;
 using MESUtils;
 using Xunit;
+using static SqlServerFixture;
 
 public class MtlMesTests : IClassFixture<SqlServerFixture>
 {
-    const string DB = "MTL", User = "sa", Password = "pw";
+    readonly SqlServerFixture Server;
     readonly string Host;
 
     public MtlMesTests(SqlServerFixture server)
     {
+        Server = server;
         Host = server.Host;
-    }
-
-    string NewWorkOrder(params string[] psns)
-    {
-        string workOrder = "WO-" + Guid.NewGuid().ToString("N").Substring(0, 8);
-        string error;
-        Assert.True(MTL_MES.CreateTable(Host, DB, User, Password, workOrder, out error), error);
-        foreach (string psn in psns)
-            Assert.True(MTL_MES.InsertData(workOrder, Host, DB, User, Password, psn, out error), error);
-        return workOrder;
     }
 
     bool Check(string station, string workOrder, string psn, out string error)
@@ -32,7 +24,7 @@ public class MtlMesTests : IClassFixture<SqlServerFixture>
     [Fact]
     public void WorkOrderTablesAndPsnsAreCreatedOnce()
     {
-        string workOrder = NewWorkOrder("PSN1");
+        string workOrder = Server.NewWorkOrder("PSN1");
         string error;
         Assert.False(MTL_MES.CreateTable(Host, DB, User, Password, workOrder, out error));
         Assert.StartsWith("Exception occurred: ", error);
@@ -49,7 +41,7 @@ public class MtlMesTests : IClassFixture<SqlServerFixture>
     [Fact]
     public void StationsPassInRouteOrder()
     {
-        string workOrder = NewWorkOrder("PSN1");
+        string workOrder = Server.NewWorkOrder("PSN1");
         string error;
         Assert.True(Check("XH", workOrder, "PSN1", out error));
         Assert.False(Check("JZ", workOrder, "PSN1", out error));
@@ -74,16 +66,16 @@ public class MtlMesTests : IClassFixture<SqlServerFixture>
     [Fact]
     public void FailuresReportTheirMessages()
     {
-        string workOrder = NewWorkOrder("PSN1");
+        string workOrder = Server.NewWorkOrder("PSN1");
         string error;
         Assert.False(Check("XH", workOrder, "PSN9", out error));
         Assert.Equal("数据库不存在该PSN，请检查！", error);
         Assert.False(Check("QC", workOrder, "PSN1", out error));
         Assert.Equal("配置文件的Station值非法！", error);
-        Assert.False(MTL_MES.CheckStation("XH", workOrder, "127.0.0.1," + SqlServerFixture.FreePort() + ";Connect Timeout=2", DB, User, Password, "PSN1", out error));
+        Assert.False(MTL_MES.CheckStation("XH", workOrder, "127.0.0.1," + FreePort() + ";Connect Timeout=2", DB, User, Password, "PSN1", out error));
         Assert.StartsWith("打开数据库发生异常：", error);
 
-        string bracketed = NewWorkOrder("PSN1") + "]x";
+        string bracketed = Server.NewWorkOrder("PSN1") + "]x";
         Assert.True(MTL_MES.CreateTable(Host, DB, User, Password, bracketed, out error), error);
         Assert.True(MTL_MES.InsertData(bracketed, Host, DB, User, Password, "PSN1", out error), error);
         Assert.True(MTL_MES.SetStation("XH", bracketed, Host, DB, User, Password, "PSN1", out error), error);
@@ -93,7 +85,7 @@ public class MtlMesTests : IClassFixture<SqlServerFixture>
     [Fact]
     public void GetStationReadsTheFlagsThroughTheConnectionSetting()
     {
-        string workOrder = NewWorkOrder("PSN1");
+        string workOrder = Server.NewWorkOrder("PSN1");
         string error;
         ConfigManager.Init(Path.Combine(Helpers.TempDir(), "mes.ini"));
         ConfigManager.WriteConfigItem("StationConnection", "data source=" + Host + ";initial catalog=" + DB + ";user id=" + User + ";pwd=" + Password);
@@ -108,7 +100,7 @@ public class MtlMesTests : IClassFixture<SqlServerFixture>
     [Fact]
     public void MtlMesAsIMesUsesTheSettings()
     {
-        string workOrder = NewWorkOrder("PSN1");
+        string workOrder = Server.NewWorkOrder("PSN1");
         ConfigManager.Init(Path.Combine(Helpers.TempDir(), "mes.ini"));
         foreach (var item in new Dictionary<string, string> { { "Station", "XH" }, { "WorkOrder", workOrder }, { "Host", Host },
             { "DBName", DB }, { "UserId", User }, { "Password", Password }, { "SwVer", "V1.2" } })

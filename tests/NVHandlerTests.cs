@@ -4,6 +4,7 @@ using System.IO;
 using System.Text;
 using MESUtils;
 using Xunit;
+using static SqlServerFixture;
 
 /// <summary>Each test writes the phone file that the QMSL stand-in reads.</summary>
 public class NVHandlerTests : IClassFixture<SqlServerFixture>, IDisposable
@@ -13,12 +14,12 @@ public class NVHandlerTests : IClassFixture<SqlServerFixture>, IDisposable
     const string PcbSn = "2497=50 43 42 31 32 33";
     const string SwVer = "71531=56 31 2E 32 00 00";
     readonly string Phone = Path.Combine(Helpers.TempDir(), "phone.nv");
-    readonly string Host;
+    readonly SqlServerFixture Server;
     readonly NVHandler Handler = new NVHandler();
 
     public NVHandlerTests(SqlServerFixture server)
     {
-        Host = server.Host;
+        Server = server;
         Environment.SetEnvironmentVariable("QMSL_PHONE_NV", Phone);
         ConfigManager.Init(Path.Combine(Helpers.TempDir(), "default.ini"));
     }
@@ -107,15 +108,13 @@ public class NVHandlerTests : IClassFixture<SqlServerFixture>, IDisposable
     [Fact]
     public void MesStepsFollowTheRouteOfTheBoard()
     {
-        string workOrder = "WO-" + Guid.NewGuid().ToString("N").Substring(0, 8), error;
-        Assert.True(MTL_MES.CreateTable(Host, "MTL", "sa", "pw", workOrder, out error), error);
-        Assert.True(MTL_MES.InsertData(workOrder, Host, "MTL", "sa", "pw", "PCB123", out error), error);
+        string workOrder = Server.NewWorkOrder("PCB123");
         string pass;
         PhoneHolds(Imei, PcbSn, SwVer);
         Assert.True(Handler.CalculatePassword(out pass));
         Assert.Equal("00000000", pass);
 
-        foreach (var item in new[] { "MES=MTL", "Station=XH", "WorkOrder=" + workOrder, "Host=" + Host, "DBName=MTL", "UserId=sa", "Password=pw", "SwVer=V1.2" })
+        foreach (var item in new[] { "MES=MTL", "Station=XH", "WorkOrder=" + workOrder, "Host=" + Server.Host, "DBName=" + DB, "UserId=" + User, "Password=" + Password, "SwVer=V1.2" })
             ConfigManager.WriteConfigItem(item.Split('=')[0], item.Substring(item.IndexOf('=') + 1));
 
         Assert.True(Handler.CheckRoute());

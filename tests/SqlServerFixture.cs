@@ -2,10 +2,12 @@ using System;
 using System.Diagnostics;
 using System.Net;
 using System.Net.Sockets;
+using Xunit;
 
 /// <summary>Runs the SQL Server stand-in on a free loopback port in a folder of its own.</summary>
 public sealed class SqlServerFixture : IDisposable
 {
+    public const string DB = "MTL", User = "sa", Password = "pw";
     readonly Process mServer;
     public readonly string Host;
 
@@ -29,6 +31,17 @@ public sealed class SqlServerFixture : IDisposable
             WorkingDirectory = Helpers.TempDir(),
         });
         mServer.StandardOutput.ReadLine();
+    }
+
+    /// <summary>A new work-order table in DB that holds the given PSNs.</summary>
+    public string NewWorkOrder(params string[] psns)
+    {
+        string workOrder = "WO-" + Guid.NewGuid().ToString("N").Substring(0, 8);
+        string error;
+        Assert.True(MESUtils.MTL_MES.CreateTable(Host, DB, User, Password, workOrder, out error), error);
+        foreach (string psn in psns)
+            Assert.True(MESUtils.MTL_MES.InsertData(workOrder, Host, DB, User, Password, psn, out error), error);
+        return workOrder;
     }
 
     public void Dispose()
