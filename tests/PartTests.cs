@@ -117,10 +117,20 @@ public class ShortcutKeyTests
         Helpers.Press(form, Keys.F1);
         Assert.Equal(new[] { 1, 1, 1 }, new[] { save, delete, help });
 
+        // The same chord on a second form: unregistering it there leaves the first form's.
+        var other = new Form();
+        int otherSave = 0;
+        wsk.RegisterShortcutKey(other, Keys.Control | Keys.S, () => otherSave++);
+        wsk.UnregisterShortcutKey(other, Keys.Control | Keys.S);
+        Helpers.Press(other, Keys.Control | Keys.S);
+        Helpers.Press(form, Keys.Control | Keys.S);
+        Assert.Equal(new[] { 0, 2 }, new[] { otherSave, save });
+
         wsk.UnregisterShortcutKey(form, Keys.Control | Keys.S);
         Helpers.Press(form, Keys.Control | Keys.S);
         Helpers.Press(form, Keys.Control | Keys.D);
-        Assert.Equal(new[] { 1, 2 }, new[] { save, delete });
+        Assert.Equal(new[] { 2, 2 }, new[] { save, delete });
+        other.Dispose();
         form.Dispose();
     }
 

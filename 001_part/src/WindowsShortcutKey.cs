@@ -98,9 +98,9 @@ public class WindowsShortcutKey
 
         foreach (var UnitData in ShortcutKeyList)
         {
-            // Only the first entry with a matching key is removed, and the host form argument is
-            // not used to choose it.
-            if (Key == UnitData.ShortcutKey)
+            // Only the first entry with a matching key is removed: on the given host form, or on
+            // any form when the host form is null.
+            if (Key == UnitData.ShortcutKey && (ShortcutKeyHost == null || ShortcutKeyHost == UnitData.HostForm))
             {
                 if (UnitData.IsHotKey)
                 {
