@@ -107,11 +107,54 @@ public class FormPartsTests
         Assert.True(ran);
         Assert.False(panel.Visible);
         form.Close();
+
+        // A form that closes after the disposed check, before Invoke, ends the worker quietly.
+        var closing = new Form();
+        closing.Show();
+        var pause = new PauseAtTrace();
+        Trace.Listeners.Add(pause);
+        try
+        {
+            Initializer.initialize(closing, () => { });
+            Assert.True(pause.Reached.WaitOne(5000));
+            closing.Close();
+            pause.Go.Set();
+            Assert.True(pause.Worker.Join(5000));
+        }
+        finally
+        {
+            Trace.Listeners.Remove(pause);
+        }
+    }
+
+    /// <summary>Holds the thread that writes the overlay's trace line until Go is set.</summary>
+    class PauseAtTrace : TraceListener
+    {
+        public readonly ManualResetEvent Reached = new ManualResetEvent(false), Go = new ManualResetEvent(false);
+        public Thread Worker;
+
+        public override void Write(string message) { }
+
+        public override void WriteLine(string message)
+        {
+            if (!message.StartsWith("System.Diagnostics.Trace can prevent"))
+                return;
+            Worker = Thread.CurrentThread;
+            Reached.Set();
+            Go.WaitOne();
+        }
     }
 
     [Fact]
     public void TimerControlCountsIntervalPerTickUntilStopped()
     {
+        // Ticks before the control has a handle are counted, not painted.
+        var loose = new TimerControl { Interval = 50 };
+        loose.Start();
+        PumpUntil(() => loose.GetTimeSpan().TotalMilliseconds >= 150, 5000);
+        Assert.True(loose.GetTimeSpan().TotalMilliseconds >= 150);
+        loose.Dispose();
+
         var form = new Form();
         var timer = new TimerControl { Interval = 100 };
         form.Controls.Add(timer);
@@ -137,7 +180,15 @@ public class FormPartsTests
         timer.Stop();
         PumpUntil(() => false, 200);
         Assert.True(timer.GetTimeSpan() < stopped);
+
+        // Closing the form disposes the control, and its timer stops with it.
+        timer.Start();
+        PumpUntil(() => timer.GetTimeSpan() >= stopped, 5000);
         form.Close();
+        PumpUntil(() => false, 100);
+        TimeSpan closed = timer.GetTimeSpan();
+        PumpUntil(() => false, 400);
+        Assert.Equal(closed, timer.GetTimeSpan());
     }
 }
 

@@ -37,10 +37,17 @@ public static class Initializer
 			if (form == null||form.IsDisposed)
 				return;
             Trace.WriteLine("System.Diagnostics.Trace can prevent the exception occure!!");
-			form.Invoke((Action)(delegate()
-				{
-					initializeInformationPanel.Visible = false;
-				}));
+			// The form can still close before Invoke; then Invoke throws and hiding is skipped too.
+			try
+			{
+				form.Invoke((Action)(delegate()
+					{
+						initializeInformationPanel.Visible = false;
+					}));
+			}
+			catch (InvalidOperationException)
+			{
+			}
 		})
 		{
 			// A background thread does not keep the process alive after the form exits.

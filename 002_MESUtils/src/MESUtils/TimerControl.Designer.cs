@@ -10,6 +10,10 @@ namespace MESUtils
             {
                 components.Dispose();
             }
+            if (disposing)
+            {
+                mTimer.Dispose();
+            }
             base.Dispose(disposing);
         }
 

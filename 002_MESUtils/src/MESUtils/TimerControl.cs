@@ -32,8 +32,8 @@ namespace MESUtils
         {
             base.OnPaint(e);
 
-            Brush brush = new SolidBrush(Color.Black);
-            e.Graphics.DrawString(mTimeSpan.ToString(), this.Font, brush, new PointF(10, 10));
+            using (Brush brush = new SolidBrush(Color.Black))
+                e.Graphics.DrawString(mTimeSpan.ToString(), this.Font, brush, new PointF(10, 10));
         }
 
         public void Start()
@@ -56,9 +56,16 @@ namespace MESUtils
             // Time is counted per tick, not measured. At 10,000 ticks per ms, an Interval of 1000
             // adds 1 s per callback.
             mTimeSpan = mTimeSpan.Add(new TimeSpan(10000 * Interval));
-            // The callback runs on a pool thread, so Refresh is marshalled to the UI thread. This
-            // needs the control's handle to exist.
-            this.Invoke(new Action(() => { this.Refresh(); }));
+            // The callback runs on a pool thread, so Refresh is marshalled to the UI thread. Without
+            // a handle (not created yet, or the control disposed) Invoke throws and the tick is
+            // only counted.
+            try
+            {
+                this.Invoke(new Action(() => { this.Refresh(); }));
+            }
+            catch (InvalidOperationException)
+            {
+            }
         }
 
         public TimeSpan GetTimeSpan()
