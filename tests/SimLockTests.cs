@@ -57,20 +57,20 @@ public class SimLockTests
         uint status;
         byte policy, subscription, isLocked, blacklist;
         int maxRetries, retries;
-        Assert.True(functions.UIM_Simlock_SetPolicy("POLICY_NONE", "SUBSCRIPTION_INDEPENDENT", out status));
+        Assert.True(functions.UIM_Simlock_SetPolicy("POLICY_VALID_CARD_MUST_ON_ANY_SLOT", "SUBSCRIPTION_CROSS_MAPPED", out status));
         Assert.Throws<ArgumentException>(() => functions.UIM_Simlock_SetPolicy("NO_SUCH_POLICY", "SUBSCRIPTION_INDEPENDENT", out status));
 
         Assert.True(functions.UIM_Simlock_CKLOCK_NW("SLOT_1", "CATEGORY_3GPP_NW", "AUTOLOCK_DISABLED", "BLACKLIST_DISABLED",
             10, 1, 8, "12345678", "460", "2", "01", "", false, 1, out status));
         Assert.True(functions.UIM_Simlock_GetLockInfo("SLOT_1", "CATEGORY_3GPP_NW", out status, out policy, out subscription,
             out isLocked, out blacklist, out maxRetries, out retries));
-        Assert.Equal(1, isLocked);
+        Assert.Equal(new[] { 1, 1, 1, 10, 0 }, new[] { policy, subscription, isLocked, maxRetries, retries });
         Assert.True(functions.UIM_Simlock_GetAllCategoriesLockStatus(out status, out policy, out subscription, out isLocked));
-        Assert.Equal(1, isLocked);
+        Assert.Equal(new byte[] { 1, 1, 1 }, new[] { policy, subscription, isLocked });
 
         Assert.False(functions.UIM_Simlock_Unlock("SLOT_1", "CATEGORY_3GPP_NW", 8, "00000000", out status, 1));
         functions.UIM_Simlock_GetLockInfo("SLOT_1", "CATEGORY_3GPP_NW", out status, out policy, out subscription, out isLocked, out blacklist, out maxRetries, out retries);
-        Assert.Equal(1, isLocked);
+        Assert.Equal(new[] { 1, 1 }, new[] { isLocked, retries });
         Assert.True(functions.UIM_Simlock_Unlock("SLOT_1", "CATEGORY_3GPP_NW", 8, "12345678", out status, 1));
         functions.UIM_Simlock_GetLockInfo("SLOT_1", "CATEGORY_3GPP_NW", out status, out policy, out subscription, out isLocked, out blacklist, out maxRetries, out retries);
         Assert.Equal(0, isLocked);
@@ -98,9 +98,15 @@ public class SimLockTests
         Assert.True(functions.UIM_Simlock_CKLOCK_NW("SLOT_2", "CATEGORY_3GPP_NW", "AUTOLOCK_DISABLED", "BLACKLIST_DISABLED",
             10, 1, 8, "87654321", "460", "2", "01", "", false, 1, out status));
         Assert.True(functions.UIM_Simlock_GetCategoryData("SLOT_2", "CATEGORY_3GPP_NW", out status, out numCodes, out data));
+        Assert.Equal(1, numCodes);
+        Assert.Equal("46001", System.Text.Encoding.ASCII.GetString(data));
         Assert.False(functions.UIM_Simlock_GetCategoryData("SLOT_2", "CATEGORY_3GPP_CP", out status, out numCodes, out data));
+        Assert.Equal(1u, status);
         Assert.True(functions.UIM_Simlock_GetStatus(out status, out policy, out subscription, out data));
+        Assert.Equal(new byte[5], data);
         Assert.True(functions.UIM_Simlock_GetSimlockData_3GPP_SP_EHPLMN("460", "01", "FF", "", "", "", false, out codes, out hex, out category));
+        Assert.Equal("46001FFF", hex);
+        Assert.Equal(2u, category);
         Assert.False(functions.UIM_Simlock_GetSimlockData_3GPP_SP_EHPLMN("46", "01", "FF", "", "", "", false, out codes, out hex, out category));
         Assert.True(functions.UIM_Simlock_Unlock("SLOT_2", "CATEGORY_3GPP_NW", 8, "87654321", out status, 1));
     }

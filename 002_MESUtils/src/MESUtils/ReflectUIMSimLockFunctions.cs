@@ -133,20 +133,24 @@ namespace MESUtils
             if (count == 4)
             {
                 bRet = (bool)mMi_UIM_Simlock_GetAllCategoriesLockStatus.Invoke(mInstance, parameters);
-                // Only isLocked is copied back. command_status, policy and subscription keep the
-                // zeros set above.
                 isLocked = (byte)parameters[3];
             }
             else if (count == 6)
             {
                 bRet = (bool)mMi_UIM_Simlock_GetAllCategoriesLockStatus.Invoke(mInstance, parameters2);
                 isLocked = (byte)parameters2[5];
+                parameters = parameters2;
             }
             else
             {
                 bRet = (bool)mMi_UIM_Simlock_GetAllCategoriesLockStatus.Invoke(mInstance, parameters3);
                 isLocked = (byte)parameters3[4];
+                parameters = parameters3;
             }
+            // command_status, policy and subscription lead every version.
+            command_status = (uint)parameters[0];
+            policy = (byte)parameters[1];
+            subscription = (byte)parameters[2];
             return bRet;
         }
 
@@ -154,12 +158,14 @@ namespace MESUtils
         {
             command_status = 0;
             // Enum.Parse is case-sensitive and also accepts a numeric string. An unknown name
-            // throws ArgumentException before the DLL is called. command_status is not read back
-            // from the array, so it stays 0.
-            return (bool)mMi_UIM_Simlock_SetPolicy.Invoke(mInstance, new object[] { 
+            // throws ArgumentException before the DLL is called.
+            object[] parameters = new object[] { 
                 Enum.Parse(mTypeValuePolicy, policy), 
                 Enum.Parse(mTypeValueSubPolicy, subcription_policy), 
-                command_status });
+                command_status };
+            bool bRet = (bool)mMi_UIM_Simlock_SetPolicy.Invoke(mInstance, parameters);
+            command_status = (uint)parameters[2];
+            return bRet;
         }
 
         public bool UIM_Simlock_GetLockInfo(string slot, string category, out uint command_status,
@@ -175,10 +181,14 @@ namespace MESUtils
             bool bRet = false;
             object[] parameters = new object[] { Enum.Parse(mTypeValueSlot, slot), Enum.Parse(mTypeValueCategory, category), 
                 command_status, policy, subscription, isLocked, blacklist_indicator, max_retries, current_retries };
-             // Of the by-ref results, only isLocked at index 5 is read back. The other outs keep
-             // their zeros.
              bRet = (bool)mMi_UIM_Simlock_GetLockInfo.Invoke(mInstance, parameters);
+             command_status = (uint)parameters[2];
+             policy = (byte)parameters[3];
+             subscription = (byte)parameters[4];
              isLocked = (byte)parameters[5];
+             blacklist_indicator = (byte)parameters[6];
+             max_retries = (int)parameters[7];
+             current_retries = (int)parameters[8];
              return bRet;
         }
 
@@ -186,20 +196,24 @@ namespace MESUtils
         {
             command_status = 0;
             int count = mMi_UIM_Simlock_Unlock.GetParameters().Length;
+            object[] parameters;
             // A 5-parameter signature has no iterations argument, so the value passed in is
             // ignored there.
             if (count == 5)
             {
-                return (bool)mMi_UIM_Simlock_Unlock.Invoke(mInstance, new object[] { 
+                parameters = new object[] { 
                     Enum.Parse(mTypeValueSlot, slot), Enum.Parse(mTypeValueCategory, category),
-                    ck_len, ck_data, command_status});
+                    ck_len, ck_data, command_status};
             }
             else
             {
-                return (bool)mMi_UIM_Simlock_Unlock.Invoke(mInstance, new object[] { 
+                parameters = new object[] { 
                     Enum.Parse(mTypeValueSlot, slot), Enum.Parse(mTypeValueCategory, category),
-                    ck_len, ck_data, command_status, iterations});
+                    ck_len, ck_data, command_status, iterations};
             }
+            bool bRet = (bool)mMi_UIM_Simlock_Unlock.Invoke(mInstance, parameters);
+            command_status = (uint)parameters[4];
+            return bRet;
         }
 
         public bool UIM_Simlock_CKLOCK_NW(string slot, string category, string autolock, string blacklist,
@@ -208,12 +222,14 @@ namespace MESUtils
         {
             command_status = 0;
             // The argument order must match the DLL method exactly, since Invoke binds by
-            // position. command_status is not read back and stays 0.
-            return (bool)mMi_UIM_Simlock_CKLOCK_NW.Invoke(mInstance,
-                new object[] { Enum.Parse(mTypeValueSlot, slot), Enum.Parse(mTypeValueCategory, category),
+            // position.
+            object[] parameters = new object[] { Enum.Parse(mTypeValueSlot, slot), Enum.Parse(mTypeValueCategory, category),
                     Enum.Parse(mTypeValueAutoLock, autolock), Enum.Parse(mTypeValueBlackList, blacklist),
                     num_retries_max, iteration_cnt, ck_len, ck_data, mcc, mnc_length,
-            mnc,mcc_mnc_csv_file,useCsvFile,num_codes,command_status});
+            mnc,mcc_mnc_csv_file,useCsvFile,num_codes,command_status};
+            bool bRet = (bool)mMi_UIM_Simlock_CKLOCK_NW.Invoke(mInstance, parameters);
+            command_status = (uint)parameters[14];
+            return bRet;
         }
 
         public bool UIM_Simlock_GetCategoryData(string slot, string category, out uint command_status, out byte num_codes, out byte[] code_data)
@@ -223,17 +239,26 @@ namespace MESUtils
             code_data = new byte[] { };
             try
             {
-                // The first try passes code_data as byte[]. Any exception, including one thrown
-                // inside the called method, triggers a second call with a string in that position.
-                // In both cases the out values stay at their zero and empty defaults.
-                return (bool)mMi_UIM_Simlock_GetCategoryData.Invoke(mInstance, new object[] { Enum.Parse(mTypeValueSlot, slot), Enum.Parse(mTypeValueCategory, category),
-                command_status, num_codes, code_data });
+                // The first try passes code_data as byte[]. A DLL whose method takes a string there
+                // rejects that argument, which triggers a second call with a string in that
+                // position; code_data then stays empty.
+                object[] parameters = new object[] { Enum.Parse(mTypeValueSlot, slot), Enum.Parse(mTypeValueCategory, category),
+                command_status, num_codes, code_data };
+                bool bRet = (bool)mMi_UIM_Simlock_GetCategoryData.Invoke(mInstance, parameters);
+                command_status = (uint)parameters[2];
+                num_codes = (byte)parameters[3];
+                code_data = (byte[])parameters[4];
+                return bRet;
             }
-            catch
+            catch (ArgumentException)
             {
                 string str = "";
-                return (bool)mMi_UIM_Simlock_GetCategoryData.Invoke(mInstance, new object[] { Enum.Parse(mTypeValueSlot, slot), Enum.Parse(mTypeValueCategory, category),
-                command_status, num_codes, str });
+                object[] parameters = new object[] { Enum.Parse(mTypeValueSlot, slot), Enum.Parse(mTypeValueCategory, category),
+                command_status, num_codes, str };
+                bool bRet = (bool)mMi_UIM_Simlock_GetCategoryData.Invoke(mInstance, parameters);
+                command_status = (uint)parameters[2];
+                num_codes = (byte)parameters[3];
+                return bRet;
             }
         }
 
@@ -258,22 +283,32 @@ namespace MESUtils
             policy = 0;
             subscription = 0;
             lockinfo = new byte[] { };
-            return (bool)mMi_UIM_Simlock_GetStatus.Invoke(mInstance, new object[] {
+            object[] parameters = new object[] {
                 command_status, policy, subscription, lockinfo		
-            });
+            };
+            bool bRet = (bool)mMi_UIM_Simlock_GetStatus.Invoke(mInstance, parameters);
+            command_status = (uint)parameters[0];
+            policy = (byte)parameters[1];
+            subscription = (byte)parameters[2];
+            lockinfo = (byte[])parameters[3];
+            return bRet;
         }
 
         public bool UIM_Simlock_GetSimlockData_3GPP_SP_EHPLMN(string mcc, string mnc,
             string gid1_hex_string, string ehplmn_mcc, string ehplmn_mnc, string mcc_mnc_csv_file, bool useCsvFile, 
             out int num_codes, out string code_data_hex_string, out uint category)
         {
-            // None of these outs is read back from the array, so callers always get 1, an empty
-            // string and 14.
+            // 1, an empty string and 14 go in; the DLL's values are read back from the array.
             num_codes = 1;
             code_data_hex_string = "";
             category = 14;
-            return (bool)mMi_UIM_Simlock_GetSimlockData_3GPP_SP_EHPLMN.Invoke(mInstance, new object[] { mcc, mnc,
-            gid1_hex_string, ehplmn_mcc, ehplmn_mnc, mcc_mnc_csv_file, useCsvFile, num_codes, code_data_hex_string, category});
+            object[] parameters = new object[] { mcc, mnc,
+            gid1_hex_string, ehplmn_mcc, ehplmn_mnc, mcc_mnc_csv_file, useCsvFile, num_codes, code_data_hex_string, category};
+            bool bRet = (bool)mMi_UIM_Simlock_GetSimlockData_3GPP_SP_EHPLMN.Invoke(mInstance, parameters);
+            num_codes = (int)parameters[7];
+            code_data_hex_string = (string)parameters[8];
+            category = (uint)parameters[9];
+            return bRet;
         }
 
         public bool UIM_Simlock_CKLOCK(string slot, string category, string autolock, string blacklist,
@@ -281,11 +316,13 @@ namespace MESUtils
         int num_codes, string code_data_hex_string, out uint command_status)
         {
             command_status = 0;
-            return (bool)mMi_UIM_Simlock_CKLOCK.Invoke(mInstance,
-                new object[] { Enum.Parse(mTypeValueSlot, slot), Enum.Parse(mTypeValueCategory, category),
+            object[] parameters = new object[] { Enum.Parse(mTypeValueSlot, slot), Enum.Parse(mTypeValueCategory, category),
                     Enum.Parse(mTypeValueAutoLock, autolock), Enum.Parse(mTypeValueBlackList, blacklist),
                     num_retries_max, iteration_cnt, ck_len, ck_data, num_codes, code_data_hex_string,
-                    command_status});
+                    command_status};
+            bool bRet = (bool)mMi_UIM_Simlock_CKLOCK.Invoke(mInstance, parameters);
+            command_status = (uint)parameters[10];
+            return bRet;
         }
 
         public bool ConnectToPhone()
