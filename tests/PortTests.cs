@@ -57,8 +57,9 @@ public class PortListTests : DeviceListTest
     {
         List(Other);
         var seen = new List<string[]>();
+        var threads = new List<int>();
         var detector = new WMIPortDetector();
-        detector.OnPortChanged += ports => { lock (seen) seen.Add(ports); };
+        detector.OnPortChanged += ports => { lock (seen) { seen.Add(ports); threads.Add(Thread.CurrentThread.ManagedThreadId); } };
         detector.Start();
         WaitFor(() => seen.Count == 1, 3000);
         Assert.Empty(seen[0]);
@@ -75,6 +76,20 @@ public class PortListTests : DeviceListTest
         List(Qualcomm);
         Thread.Sleep(1500);
         Assert.Equal(3, seen.Count);
+
+        // Restarted while its loop sleeps, the detector reports the next change from the new loop only.
+        detector.Start();
+        WaitFor(() => seen.Count == 4, 3000);
+        Thread.Sleep(400);
+        detector.Stop();
+        detector.Start();
+        Thread.Sleep(200);
+        List(Other);
+        WaitFor(() => seen.Count == 5, 3000);
+        Thread.Sleep(1200);
+        detector.Stop();
+        Assert.Equal(5, seen.Count);
+        Assert.NotEqual(threads[3], threads[4]);
     }
 
     [Fact]
@@ -86,6 +101,9 @@ public class PortListTests : DeviceListTest
         Assert.Equal("Qualcomm HS-USB Diagnostics 9091 (COM7)", com);
         Assert.False(WMIPortDetector.WaitForCOMPort(@"\(COM8\)", 1, out com));
         Assert.Null(com);
+        // A device without a Name fails the query, which counts as no match until the timeout.
+        List(Qualcomm.Substring(Qualcomm.IndexOf(';') + 1));
+        Assert.False(WMIPortDetector.WaitForCOMPort(@"\(COM\d+\)", 1, out com));
     }
 }
 
@@ -114,6 +132,8 @@ public class PhoneDetectionTests : DeviceListTest
         var detecter = new PortDetecter1();
         detecter.OnStatusChanged += s => { lock (events) events.Add(s); };
         detecter.beginDetect(0);
+        // A second call while the loop polls leaves it running.
+        detecter.beginDetect(0);
         Thread.Sleep(500);
         lock (events)
             Assert.Equal(new[] { PortDetecter1.LinkStatus.Waiting }, events.ToArray());
@@ -134,9 +154,18 @@ public class PhoneDetectionTests : DeviceListTest
         detecter.OnStatusChanged += s => { lock (events) events.Add(s); };
         detecter.beginDetect();
         Thread thread = detecter.mThrDetect;
+        // A second call while the loop polls leaves it running.
+        detecter.beginDetect();
+        Assert.Same(thread, detecter.mThrDetect);
         Thread.Sleep(300);
+        // Restarted at once, only the new loop runs, and it keeps its reference.
         detecter.quitDetect();
+        detecter.beginDetect();
+        Thread second = detecter.mThrDetect;
         Assert.True(thread.Join(2000));
+        Assert.Same(second, detecter.mThrDetect);
+        detecter.quitDetect();
+        Assert.True(second.Join(2000));
         Assert.Equal(new[] { PortDetecter.LinkStatus.Waiting }, events.ToArray());
     }
 }

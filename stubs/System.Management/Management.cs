@@ -58,7 +58,7 @@ namespace System.Management
         }
     }
 
-    public class ManagementObjectCollection : IEnumerable
+    public class ManagementObjectCollection : IEnumerable, IDisposable
     {
         private readonly List<ManagementObject> mObjects;
 
@@ -71,9 +71,13 @@ namespace System.Management
         {
             return mObjects.GetEnumerator();
         }
+
+        public void Dispose()
+        {
+        }
     }
 
-    public class ManagementObject
+    public class ManagementObject : IDisposable
     {
         private readonly Dictionary<string, string> mValues = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
 
@@ -95,6 +99,10 @@ namespace System.Management
         }
 
         public PropertyDataCollection Properties { get; private set; }
+
+        public void Dispose()
+        {
+        }
     }
 
     public class PropertyDataCollection

@@ -80,11 +80,12 @@ namespace MESUtils
 
         public void beginDetect()
         {
-            // A second call only resumes the existing thread, and only in async mode.
+            // A second call only resumes the existing thread, and only in async mode; a thread
+            // that is not suspended is left running.
             if (mThrDetect != null)
             {
                 if (!_isSync)
-                    mThrDetect.Resume();
+                    continueDetect();
             }
             else
             {
@@ -136,9 +137,10 @@ namespace MESUtils
                             Trace.WriteLine("OccureException!!" + ex.Message);
                         }
                     }
-                    while (mIsContinueDetect);
-                    // After quitDetect the loop ends and clears the reference.
-                    mThrDetect = null;
+                    while (mIsContinueDetect && mThrDetect == Thread.CurrentThread);
+                    // After quitDetect the loop ends and clears the reference, unless a new
+                    // beginDetect has already replaced it with its own thread.
+                    Interlocked.CompareExchange(ref mThrDetect, null, Thread.CurrentThread);
                 }));
                 mThrDetect.IsBackground = true;
                 mThrDetect.Start();
@@ -169,8 +171,9 @@ namespace MESUtils
 
         public void quitDetect()
         {
-            // Only stops the loop at its next pass. A suspended thread stays suspended.
+            // Stops the loop at its next pass; a thread that suspended itself is resumed to end.
             mIsContinueDetect = false;
+            continueDetect();
             mThrDetect = null;
         }
 

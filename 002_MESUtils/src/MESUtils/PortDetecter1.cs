@@ -75,7 +75,7 @@ namespace MESUtils
             if (mThrDetect != null)
             {
                 if(!_isSync)
-                    mThrDetect.Resume();
+                    continueDetect();
             }
             else
             {
@@ -131,8 +131,9 @@ namespace MESUtils
                             Trace.WriteLine("OccureException!!" + ex.Message);
                         }
                     }
-                    while (mIsContinueDetect);
-                    mThrDetect = null;
+                    while (mIsContinueDetect && mThrDetect == Thread.CurrentThread);
+                    // A new beginDetect may already have replaced the reference with its own thread.
+                    Interlocked.CompareExchange(ref mThrDetect, null, Thread.CurrentThread);
                 }));
                 mThrDetect.IsBackground = true;
                 mThrDetect.Start();
@@ -172,6 +173,8 @@ namespace MESUtils
         public void quitDetect()
         {
             mIsContinueDetect = false;
+            mTimer.Change(-1, -1);
+            continueDetect();
             mThrDetect = null;
         }
 

@@ -12,11 +12,14 @@ namespace MESUtils
         public delegate void OnPortChangedHandler(string[] ports);
         public event OnPortChangedHandler OnPortChanged;
         string[] mPorts = null;
+        int mRun = 0;
 
         public void Start()
         {
             mExit = false;
-            ThreadUtils.AsynExecute(Detect);
+            // Each Start numbers its loop, so a loop left from before a Stop ends at its next pass.
+            int run = ++mRun;
+            ThreadUtils.AsynExecute(() => Detect(run));
         }
 
         public void Stop()
@@ -29,9 +32,9 @@ namespace MESUtils
             }
         }
 
-        void Detect()
+        void Detect(int run)
         {
-            while (!mExit)
+            while (!mExit && run == mRun)
             {
                 string[] ports = WMIUtils.GetQualcomComList();
 
@@ -41,7 +44,7 @@ namespace MESUtils
                     lock (this)
                     {
                         // OnPortChanged is raised without a null check, so subscribe before Start.
-                        if (!mExit)
+                        if (!mExit && run == mRun)
                             OnPortChanged(mPorts);
                     }
                 }
@@ -82,7 +85,8 @@ namespace MESUtils
                 Thread.Sleep(50);
                 string[] comList = WMIUtils.GetQualcomComList();
                 bool bExist = false;
-                for (int i = 0; i < comList.Length; i++)
+                // A failed query (null) counts as no match, so polling goes on until the timeout.
+                for (int i = 0; comList != null && i < comList.Length; i++)
                 {
                     if (RegExprUtils.IsMatch(regExpr, comList[i]))
                     {

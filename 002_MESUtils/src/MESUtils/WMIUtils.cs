@@ -16,7 +16,9 @@ namespace MESUtils
                 // every Win32_PnPEntity.
                 using (ManagementObjectSearcher searcher = new ManagementObjectSearcher("SELECT * FROM Win32_PnPEntity " + (string.IsNullOrEmpty(condition) ? "" : "where " + condition)))
                 {
-                    ManagementObjectCollection moc = searcher.Get();
+                    // The collection and each object hold WMI resources, released here, not at
+                    // finalization.
+                    using (ManagementObjectCollection moc = searcher.Get())
                     foreach (ManagementObject mo in moc)
                     {
                         string[] info = new string[infos.Length];
@@ -29,6 +31,7 @@ namespace MESUtils
                         }
 
                         infoList.Add(info);
+                        mo.Dispose();
                     }
 
                     searcher.Dispose();
