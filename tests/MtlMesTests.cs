@@ -89,10 +89,14 @@ public class MtlMesTests : IClassFixture<SqlServerFixture>
         string error;
         ConfigManager.Init(Path.Combine(Helpers.TempDir(), "mes.ini"));
         ConfigManager.WriteConfigItem("StationConnection", "data source=" + Host + ";initial catalog=" + DB + ";user id=" + User + ";pwd=" + Password);
-        foreach (string station in new[] { "XH", "JZ", "ZC" })
-            Assert.True(MTL_MES.SetStation(station, workOrder, Host, DB, User, Password, "PSN1", out error), error);
-
         bool isWrite, isCalibration, isSynthesizer;
+        // A unit part way along the route still has NULL flags, which read as false.
+        Assert.True(MTL_MES.SetStation("XH", workOrder, Host, DB, User, Password, "PSN1", out error), error);
+        Assert.True(MTL_MES.GetStation("XH", workOrder, "PSN1", out isWrite, out isCalibration, out isSynthesizer, out error), error);
+        Assert.Equal(new[] { true, false, false }, new[] { isWrite, isCalibration, isSynthesizer });
+
+        foreach (string station in new[] { "JZ", "ZC" })
+            Assert.True(MTL_MES.SetStation(station, workOrder, Host, DB, User, Password, "PSN1", out error), error);
         Assert.True(MTL_MES.GetStation("XH", workOrder, "PSN1", out isWrite, out isCalibration, out isSynthesizer, out error), error);
         Assert.True(isWrite && isCalibration && isSynthesizer);
     }

@@ -103,6 +103,7 @@ namespace MESUtils
             else
             {
                 errorMessage = "配置文件的Station值非法！";
+                conn.Close();
                 return false;
             }
 
@@ -176,8 +177,7 @@ namespace MESUtils
                     }
                     else
                     {
-                        // Reports the first query's value, not the predecessor's.
-                        errorMessage = "未知错误，数据库返回结果：" + obj;
+                        errorMessage = "未知错误，数据库返回结果：" + resultLastProcess;
                         return false;
                     }
                 }
@@ -248,6 +248,7 @@ namespace MESUtils
             else
             {
                 errorMessage = "配置文件的Station值非法！";
+                conn.Close();
                 return false;
             }
 
@@ -319,11 +320,11 @@ namespace MESUtils
                 // With duplicate PSN rows, the last row read wins.
                 while (dr.Read())
                 {
-                    // The cast throws when a flag is NULL, as it is for a freshly inserted row.
-                    // The catch then returns false.
-                    isWrite = (bool)dr["isWrite"];
-                    isCalibration = (bool)dr["isCalibration"];
-                    isSynthesizer = (bool)dr["isSynthesizer"];
+                    // A flag is NULL until its station is passed, as for a freshly inserted row, and
+                    // reads as false.
+                    isWrite = true.Equals(dr["isWrite"]);
+                    isCalibration = true.Equals(dr["isCalibration"]);
+                    isSynthesizer = true.Equals(dr["isSynthesizer"]);
                 }
                 dr.Close();
                 return true;
@@ -385,6 +386,7 @@ namespace MESUtils
             else
             {
                 errorMessage = "传入Station参数非法！";
+                conn.Close();
                 return false;
             }
             // Fails when no row matched the PSN.

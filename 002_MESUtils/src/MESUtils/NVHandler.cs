@@ -192,6 +192,8 @@ namespace MESUtils
 
         public bool CheckRoute()
         {
+            // A failed check of this board must not leave an earlier board's pass in place.
+            NVHandler.sCheckRoutResult = false;
             if (!QMSLWrapper.ConnectServer())
             {
                 return false;
@@ -213,8 +215,7 @@ namespace MESUtils
             {
                 DebugMessage.Write("Debug", "CheckRoute Error:" + errMsg + pcbSN);
             }
-            // Records the result for LogTestResult. A failed read of the PCB SN returns early and
-            // leaves the previous result in place.
+            // Records the result for LogTestResult.
             NVHandler.sCheckRoutResult = result;
             return result;
         }
