@@ -237,29 +237,28 @@ namespace MESUtils
             command_status = 0;
             num_codes = 0;
             code_data = new byte[] { };
+            object[] parameters;
+            bool bRet;
             try
             {
                 // The first try passes code_data as byte[]. A DLL whose method takes a string there
                 // rejects that argument, which triggers a second call with a string in that
                 // position; code_data then stays empty.
-                object[] parameters = new object[] { Enum.Parse(mTypeValueSlot, slot), Enum.Parse(mTypeValueCategory, category),
+                parameters = new object[] { Enum.Parse(mTypeValueSlot, slot), Enum.Parse(mTypeValueCategory, category),
                 command_status, num_codes, code_data };
-                bool bRet = (bool)mMi_UIM_Simlock_GetCategoryData.Invoke(mInstance, parameters);
-                command_status = (uint)parameters[2];
-                num_codes = (byte)parameters[3];
+                bRet = (bool)mMi_UIM_Simlock_GetCategoryData.Invoke(mInstance, parameters);
                 code_data = (byte[])parameters[4];
-                return bRet;
             }
             catch (ArgumentException)
             {
                 string str = "";
-                object[] parameters = new object[] { Enum.Parse(mTypeValueSlot, slot), Enum.Parse(mTypeValueCategory, category),
+                parameters = new object[] { Enum.Parse(mTypeValueSlot, slot), Enum.Parse(mTypeValueCategory, category),
                 command_status, num_codes, str };
-                bool bRet = (bool)mMi_UIM_Simlock_GetCategoryData.Invoke(mInstance, parameters);
-                command_status = (uint)parameters[2];
-                num_codes = (byte)parameters[3];
-                return bRet;
+                bRet = (bool)mMi_UIM_Simlock_GetCategoryData.Invoke(mInstance, parameters);
             }
+            command_status = (uint)parameters[2];
+            num_codes = (byte)parameters[3];
+            return bRet;
         }
 
         public bool Save_Key_To_File(string file_name_prefix, string file_name_suffix, string file_name, string unlock_key, string directory)
