@@ -7,7 +7,7 @@ namespace MESUtils
 {
     public class WMIPortDetector
     {
-        int mInternal = 1000;
+        int mInterval = 1000;
         bool mExit = false;
         public delegate void OnPortChangedHandler(string[] ports);
         public event OnPortChangedHandler OnPortChanged;
@@ -48,7 +48,7 @@ namespace MESUtils
                             OnPortChanged(mPorts);
                     }
                 }
-                Thread.Sleep(mInternal);
+                Thread.Sleep(mInterval);
             }
         }
 
