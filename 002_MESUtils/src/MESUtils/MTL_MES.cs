@@ -551,9 +551,8 @@ namespace MESUtils
                     string strInsert = "insert into " + QuoteName(workOrder) + "(psn) values(@psn)";
                     dap.SelectCommand = new SqlCommand(strInsert, conn);
                     dap.SelectCommand.Parameters.AddWithValue("@psn", psn);
-                    object temp = dap.SelectCommand.ExecuteNonQuery();
                     // Any count other than 1 returns false with an empty error message.
-                    if ((int)temp == 1)
+                    if (dap.SelectCommand.ExecuteNonQuery() == 1)
                     {
                         return true;
                     }
