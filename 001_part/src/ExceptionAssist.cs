@@ -591,7 +591,7 @@ public class WindowsHotKey : NativeWindow
         {
             int msgId = m.WParam.ToInt32();// 获取消息ID 
             // The low word of lParam carries the modifier flags of the pressed chord.
-            int ProcMsg = (int)(m.LParam.ToInt32() & 0xFFFF);  // 获取消息内容 
+            int ProcMsg = m.LParam.ToInt32() & 0xFFFF;  // 获取消息内容 
 
             // Only the first entry with a matching id runs.
             foreach (System.Collections.ArrayList item in HotKeyArrList)
