@@ -97,8 +97,8 @@ namespace MESUtils
                 case NetworkMode.V_TDDLTE:
                 case NetworkMode.V_TDSCDMA:
                 case NetworkMode.V_WCDMA:
-                    // For example, V_GSM is 11, so 11 - 8 gives byte 3.
-                    index = (int)nMode - 8;
+                    // For example, V_GSM - V_RESERVE gives byte 3.
+                    index = nMode - NetworkMode.V_RESERVE;
                     Value[index] = (Byte)(4 | Value[index]);
                     break;
                 case NetworkMode.R_RESERVE:
@@ -109,7 +109,7 @@ namespace MESUtils
                 case NetworkMode.R_TDDLTE:
                 case NetworkMode.R_TDSCDMA:
                 case NetworkMode.R_WCDMA:
-                    index = (int)nMode - 16;
+                    index = nMode - NetworkMode.R_RESERVE;
                     Value[index] = (Byte)(16 | Value[index]);
                     break;
             
