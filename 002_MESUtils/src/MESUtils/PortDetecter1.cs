@@ -49,8 +49,8 @@ namespace MESUtils
 
         public PortDetecter1()
         {
-            // Created with the timer disabled (-1, -1). beginDetect starts it.
-            mTimer = new System.Threading.Timer(changeStatus, null, -1, -1);
+            // Created with the timer disabled. beginDetect starts it.
+            mTimer = new System.Threading.Timer(changeStatus, null, Timeout.Infinite, Timeout.Infinite);
         }
 
         ~PortDetecter1()
@@ -100,7 +100,7 @@ namespace MESUtils
                                 SetStatus(LinkStatus.Connecting);
                                 // Stops the timer before Executing, so Waiting cannot overwrite
                                 // it. The next loop pass restarts the timer.
-                                mTimer.Change(-1, -1);//定时器关闭
+                                mTimer.Change(Timeout.Infinite, Timeout.Infinite);//定时器关闭
                                 isWaiting = true;
                                 Trace.WriteLine("Found a phone!!");
                                 SetStatus(LinkStatus.Executing);
@@ -173,7 +173,7 @@ namespace MESUtils
         public void quitDetect()
         {
             mIsContinueDetect = false;
-            mTimer.Change(-1, -1);
+            mTimer.Change(Timeout.Infinite, Timeout.Infinite);
             continueDetect();
             mThrDetect = null;
         }
